@@ -218,7 +218,7 @@ internal sealed class WinFormHelperGenerator : IIncrementalGenerator
 				}
 			}
 
-			return hasVisibleChild;
+			return hasVisibleChild || parent.ItemLinks.Cast<BarItemLink>().Any(link => link.Visible);
 		}
 
 		private static void Hide(BarItemLink item, BarButtonItem button)
@@ -309,6 +309,7 @@ using AutoCount.Data;
 using AutoCount.Scripting;
 using DevExpress.XtraBars;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
