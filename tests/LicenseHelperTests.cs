@@ -70,18 +70,28 @@ public class LicenseHelperTests
 		Assert.Equal("", LicenseHelper.GetActivationCode(dbSetting, s_pluginGuid));
 	}
 
+	/// <summary>The members of System.Windows.Forms that the module script calls, which net10.0 lacks here.</summary>
+	private const string WinFormsOutline = @"namespace System.Windows.Forms {
+		public class Form { public event EventHandler FormClosed { add { } remove { } } }
+		public class FormCollection { public Form this[int index] => null; public Form this[string name] => null; }
+		public static class Application { public static FormCollection OpenForms => null; } }";
+
 	[Theory]
 	[InlineData("IsPOSProject")]
 	[InlineData("IsFnBProject")]
-	public void PosAndFnBHelpersCompileAgainstTheStubs(string flag)
+	[InlineData("IsAccountingProject")]
+	public void GeneratedSourceCompilesAgainstTheStubsWithoutImplicitUsings(string flag)
 	{
-		var tree = Assert.Single(GeneratorTests.Run(new LicenseHelperGenerator(), ("RootNamespace", "My.Plugin"), (flag, "true")).GeneratedTrees);
+		var properties = new[] { ("RootNamespace", "My.Plugin"), (flag, "true"), ("GenerateModuleAttribute", "true") };
+		var trees = GeneratorTests.Run(new LicenseHelperGenerator(), properties).GeneratedTrees
+			.Concat(GeneratorTests.Run(new WinFormHelperGenerator(), properties).GeneratedTrees)
+			.Append(CSharpSyntaxTree.ParseText(WinFormsOutline));
 		var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
 			.Append(typeof(DBSetting).Assembly.Location)
 			.Distinct()
 			.Select(path => MetadataReference.CreateFromFile(path));
 
-		var compilation = CSharpCompilation.Create("Plugin", new[] { tree }, references, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
+		var compilation = CSharpCompilation.Create("Plugin", trees, references, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
 
 		Assert.Empty(compilation.GetDiagnostics().Where(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error));
 	}
