@@ -262,11 +262,10 @@ internal sealed class WinFormHelperGenerator : IIncrementalGenerator
 				}
 
 				// Anonymous types compare by value, so the incremental pipeline skips re-emitting
-				// when all three values are unchanged; the field spelling IsAcountingProject is
-				// read below and must match.
+				// when all three values are unchanged.
 				return new
 				{
-					IsAcountingProject = isAccountingProject,
+					IsAccountingProject = isAccountingProject,
 					ShouldGenerateModule = shouldGenerateModule,
 					Namespace = ns,
 				};
@@ -277,7 +276,7 @@ internal sealed class WinFormHelperGenerator : IIncrementalGenerator
 		{
 			// Both switches must read "true" (any case); a missing property counts as false, so a
 			// project emits nothing unless it sets both.
-			if (!config.IsAcountingProject
+			if (!config.IsAccountingProject
 				|| !config.ShouldGenerateModule)
 			{
 				// Returning without AddSource leaves the project with no RequireModuleAttribute,
