@@ -597,25 +597,25 @@ END"";
 			{
 				// Holds the names of the flags that are set. Its Count decides whether output is
 				// produced, and its contents make up the LIC001 message.
-				var numberOfOptionSet = new List<string>(3);
+				var setFlagNames = new List<string>(3);
 				if (config.IsAccountingProject)
 				{
-					numberOfOptionSet.Add(nameof(config.IsAccountingProject));
+					setFlagNames.Add(nameof(config.IsAccountingProject));
 				}
 
 				if (config.IsPOSProject)
 				{
-					numberOfOptionSet.Add(nameof(config.IsPOSProject));
+					setFlagNames.Add(nameof(config.IsPOSProject));
 				}
 
 				if (config.IsFnBProject)
 				{
-					numberOfOptionSet.Add(nameof(config.IsFnBProject));
+					setFlagNames.Add(nameof(config.IsFnBProject));
 				}
 
 				// With no flag set, nothing is generated and no diagnostic is reported, including
 				// LIC002.
-				if (numberOfOptionSet.Count == 0)
+				if (setFlagNames.Count == 0)
 				{
 					return;
 				}
@@ -635,12 +635,12 @@ END"";
 
 				// When more than one flag is set, a warning is reported but generation still
 				// proceeds with one helper.
-				if (numberOfOptionSet.Count > 1)
+				if (setFlagNames.Count > 1)
 				{
 					spc.ReportDiagnostic(Diagnostic.Create(
 						s_ambiguousProjectType,
 						Location.None,
-						string.Join(", ", numberOfOptionSet),
+						string.Join(", ", setFlagNames),
 						generatedFor));
 				}
 
