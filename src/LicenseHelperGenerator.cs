@@ -627,7 +627,7 @@ END"";
 				}
 
 				// This precedence (Accounting, then POS, then FnB) must stay the same as the
-				// selection at 578, or LIC001 would name a helper other than the one generated.
+				// source selection below, or LIC001 would name a helper other than the one generated.
 				// For example, setting both POS and FnB reports "IsPOSProject, IsFnBProject" and
 				// generates POS.
 				var generatedFor = config.IsAccountingProject ? "Accounting"
