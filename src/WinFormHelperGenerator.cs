@@ -104,7 +104,7 @@ internal sealed class WinFormHelperGenerator : IIncrementalGenerator
 					await Task.Delay(100);
 				}
 
-				var f = Application.OpenForms[""FormMain""];
+				var mainForm = Application.OpenForms[""FormMain""];
 				var result = LicenseHelper.VerifyLicense(new VerifyLicensePayload
 				{
 					DBSetting = dbSetting,
@@ -126,9 +126,9 @@ internal sealed class WinFormHelperGenerator : IIncrementalGenerator
 					return;
 				}
 
-				var barManagerField = f.GetType()
+				var barManagerField = mainForm.GetType()
 					.GetField(""myBarManager"", BindingFlags.Instance | BindingFlags.NonPublic);
-				var menuManager = barManagerField.GetValue(f) as BarManager;
+				var menuManager = barManagerField.GetValue(mainForm) as BarManager;
 				if (menuManager == null || !(menuManager.MainMenu is Bar menuBar))
 				{
 					return;
